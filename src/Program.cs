@@ -80,15 +80,17 @@ namespace HQLLanguageServiceWrapper
 
                 // Construct a response.
                 string responseStr = string.Empty;
-                // The body is read outside the try, so a failure here is not logged to a file.
-                string requestStr =new StreamReader(request.InputStream, request.ContentEncoding).ReadToEnd();
-                Console.Write(requestStr);
-                JavaScriptSerializer jsonSerializer = new JavaScriptSerializer();
-
-                Console.WriteLine(action);
 
                 try
                 {
+                    // The body is read inside the try, so a client that goes away mid-request is
+                    // logged to a file like any other failure.
+                    string requestStr =new StreamReader(request.InputStream, request.ContentEncoding).ReadToEnd();
+                    Console.Write(requestStr);
+                    JavaScriptSerializer jsonSerializer = new JavaScriptSerializer();
+
+                    Console.WriteLine(action);
+
                     // Every value must be a JSON string, including "Pos". A missing key or an
                     // unparsable Pos throws, gets logged, and leaves an empty response body.
                     Dictionary<string, string> arguments = jsonSerializer.Deserialize<Dictionary<string, string>>(requestStr);
@@ -164,10 +166,18 @@ namespace HQLLanguageServiceWrapper
                 // not match the bytes written.
                 response.ContentLength64 = Encoding.UTF8.GetByteCount(responseStr);
                 StreamWriter sw = new StreamWriter(response.OutputStream);
-                sw.Write(responseStr);
-                // Closing the writer also closes the response stream, and that is what completes
-                // the reply.
-                sw.Close();
+                try
+                {
+                    sw.Write(responseStr);
+                    // Closing the writer also closes the response stream, and that is what completes
+                    // the reply.
+                    sw.Close();
+                }
+                catch (Exception e) when (e is IOException || e is HttpListenerException)
+                {
+                    // The client has gone: drop its connection and wait for the next request.
+                    response.Abort();
+                }
                 
             }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
 using Xunit;
@@ -45,6 +46,18 @@ namespace HQLLanguageServiceWrapper.Tests
             }
         }
 
+        /// <summary>
+        /// Sends a request's head and the start of its body, on a socket whose Close resets the
+        /// connection as a client that goes away does.
+        /// </summary>
+        public Socket Open(string action, string start, int length)
+        {
+            Socket socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { LingerState = new LingerOption(true, 0) };
+            socket.Connect("localhost", new Uri(prefix).Port);
+            socket.Send(Encoding.ASCII.GetBytes("POST /" + action + " HTTP/1.1\r\nHost: localhost\r\nContent-Length: " + length + "\r\n\r\n" + start));
+            return socket;
+        }
+
         public void Dispose()
         {
             process.Kill();
@@ -82,6 +95,15 @@ namespace HQLLanguageServiceWrapper.Tests
 
             reply = server.Post("GetErrorList", new { Path = "a.hql", Source = "SELECT a FROM t; -- it's (fine\nSHOW TABLES;" });
             Assert.Equal("[]", reply);
+
+            // One client goes away while its body is read, the next before its reply is written.
+            string body = "{\"Path\":\"a.hql\",\"Source\":\"SELECT 1\"}";
+            Socket reading = server.Open("GetErrorList", body.Substring(0, 5), body.Length);
+            Thread.Sleep(300);
+            server.Open("GetErrorList", body, body.Length).Close();
+            Thread.Sleep(300);
+            reading.Close();
+            Assert.Equal("[]", server.Post("GetErrorList", new { Path = "a.hql", Source = "SELECT 1" }));
         }
 
         [Fact]
