@@ -101,7 +101,7 @@ namespace HQLLanguageServiceWrapper
                         case "GetCompletionList":
                             {
                                 Console.WriteLine("Enter GetCompletionList Switch");
-                                List<HiveToken> list = service.GetCompletionList(arguments["Path"], arguments["Source"], int.Parse(arguments["Pos"]), arguments["Token"]); responseStr = jsonSerializer.Serialize(list);
+                                responseStr = jsonSerializer.Serialize(service.GetCompletionList(arguments["Path"], arguments["Source"], int.Parse(arguments["Pos"]), arguments["Token"]));
                                 Console.WriteLine(responseStr);
                             }
                             break;
