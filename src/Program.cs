@@ -6,7 +6,7 @@ using System.Text;
 using System.Net;
 using System.IO;
 using System.Reflection;
-using Microsoft.WindowsAzure.HDIStudio.VsExtension.HQLLanguageService.SyntaxHighlight;
+using Microsoft.WindowsAzure.HDIStudio.Business.Intellisense.Compile;
 
 namespace HQLLanguageServiceWrapper
 {
@@ -108,7 +108,7 @@ namespace HQLLanguageServiceWrapper
                         case "GetErrorList":
                             {
                                 Console.WriteLine("Enter GetErrorList Switch");
-                                List<Microsoft.WindowsAzure.HDIStudio.Business.Intellisense.Compile.CompileError> errors = service.GetErrorList(arguments["Path"], arguments["Source"]);
+                                List<CompileError> errors = service.GetErrorList(arguments["Path"], arguments["Source"]);
 
                                 Console.WriteLine("Get Error list done");
                                 responseStr = jsonSerializer.Serialize(errors);
