@@ -14,22 +14,22 @@ namespace HQLLanguageServiceWrapper
     {
         static void Main(string[] args)
         {
-            string arg;
+            string prefix;
             string[] prefixes;
             // args[0] is ignored; the listen prefix comes only from args[1]. HttpListener requires
             // a prefix ending in "/".
             if (args.Length > 1)
             {
                 prefixes = new string[] { args[1] };
-                arg = args[1];
+                prefix = args[1];
             }
             else
             {
-                arg = "http://localhost:12342/";
-                prefixes = new string[] { arg };
+                prefix = "http://localhost:12342/";
+                prefixes = new string[] { prefix };
             }
 
-            Console.WriteLine(arg);
+            Console.WriteLine(prefix);
 
             // Create a listener.
             HttpListener listener = null;
